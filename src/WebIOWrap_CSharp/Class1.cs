@@ -156,7 +156,7 @@ namespace WebIOWrap
                 pUsbIoUnit[i].btSubID = WEBIOUNIT[i].btSubID;
                 pUsbIoUnit[i].btTotalCh = WEBIOUNIT[i].btTotalCh;
                 pUsbIoUnit[i].btUnitID = WEBIOUNIT[i].btUnitID;
-                pUsbIoUnit[i].szName = new string(WEBIOUNIT[i].szName);
+                pUsbIoUnit[i].szName = new string(WEBIOUNIT[i].szName).Split('\0')[0];
 
                 if (rs == false)
                 {
@@ -176,7 +176,7 @@ namespace WebIOWrap
             pUsbIoUnit.btSubID = WEBIOUNIT[nIndex].btSubID;
             pUsbIoUnit.btTotalCh = WEBIOUNIT[nIndex].btTotalCh;
             pUsbIoUnit.btUnitID = WEBIOUNIT[nIndex].btUnitID;
-            pUsbIoUnit.szName = new string(WEBIOUNIT[nIndex].szName);
+            pUsbIoUnit.szName = new string(WEBIOUNIT[nIndex].szName).Split('\0')[0];
 
             return rs;
         }
@@ -187,7 +187,7 @@ namespace WebIOWrap
 
             pbtDevno = WEBIOUNIT[nIndex].btDevNo;
             pbtUnitID = WEBIOUNIT[nIndex].btUnitID;
-            pszName = new string(WEBIOUNIT[nIndex].szName);
+            pszName = new string(WEBIOUNIT[nIndex].szName).Split('\0')[0];
 
             return rs;
         }
