@@ -120,8 +120,9 @@ short WebIO_SetChDirDIO(int hHandle, unsigned char btLen, unsigned char *pbtDir)
 short WebIO_ReadAIO(int hHandle, unsigned char btCH, int32_t *plData)
 {
     struct board *b = board(hHandle);
+    int ch = aio_ch(btCH);
     if (!b) return -1;
-    *plData = b->aio[aio_ch(btCH)] * b->gain[aio_ch(btCH)];
+    *plData = b->aio[ch] * b->gain[ch];
     return 0;
 }
 
