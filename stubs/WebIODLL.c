@@ -1,6 +1,7 @@
 /* Stand-in for WebIODLL.dll, the native driver of the WebIO I/O boards, which these machines lack:
    a plain simulated board set, not the vendor's driver. The attached boards come from the environment
    variable WEBIO_DEVICES, read by WebIO_Initial: "devNo:unitID:subID:totalCh:chSize:name;...".
+   A board's handle is its position + 1; it stays open until each WebIO_Open has its WebIO_Close.
    Built by the test and example projects (stubs/WebIODLL.targets) with cc -shared -fPIC. */
 #include <stdint.h>
 #include <stdio.h>
@@ -63,7 +64,7 @@ intptr_t WebIO_Open(unsigned char btDevNo, unsigned char btUnitID)
     for (int i = 0; i < count; i++)
         if (boards[i].unit.btDevNo == btDevNo && boards[i].unit.btUnitID == btUnitID)
         {
-            boards[i].open = 1;
+            boards[i].open++;
             return i + 1;
         }
     return 0;
@@ -73,7 +74,7 @@ int WebIO_Close(int hHandle)
 {
     struct board *b = board(hHandle);
     if (!b) return 0;
-    b->open = 0;
+    b->open--;
     return 1;
 }
 

@@ -90,12 +90,12 @@ namespace WebIOWrap
     }
     public static class WebIO
     {
-        private static byte[] chdata = new byte[8];
-        private static byte[] rdata = new byte[8];
-        private static byte[] wdata = new byte[8];
-        private static byte[] mdata = new byte[8];
-        private static Int32[] rldata = new Int32[8];
-        private static Int32[] wldata = new Int32[8];
+        private static byte[] chdata = new byte[256];
+        private static byte[] rdata = new byte[256];
+        private static byte[] wdata = new byte[256];
+        private static byte[] mdata = new byte[256];
+        private static Int32[] rldata = new Int32[256];
+        private static Int32[] wldata = new Int32[256];
 
         private static int size;
 
@@ -269,8 +269,10 @@ namespace WebIOWrap
         public static Int32 WebIO_WriteBitDIOoN(byte btDevNo, byte btUnitID, byte btCH, byte btBit)
         {
             Int32 hha = WebIO_Open(btDevNo, btUnitID);
+            Int32 rs = WebIO_WriteBitDIOoN(hha, btCH, btBit);
+            WebIO_Close(hha);
 
-            return WebIO_WriteBitDIOoN(hha, btCH, btBit);
+            return rs;
         }
 
         // 設定數位某通道寫Off, bit= 通道的第幾個bit
@@ -288,8 +290,10 @@ namespace WebIOWrap
         public static Int32 WebIO_WriteBitDIOoFF(byte btDevNo, byte btUnitID, byte btCH, byte btBit)
         {
             Int32 hha = WebIO_Open(btDevNo, btUnitID);
+            Int32 rs = WebIO_WriteBitDIOoFF(hha, btCH, btBit);
+            WebIO_Close(hha);
 
-            return WebIO_WriteBitDIOoFF(hha, btCH, btBit);
+            return rs;
         }
 
         //讀ADIO某通道 btCH=ADIO通道0xB1=CH1..ADIO回傳是0 1 2 3 4 5 6 7分別為 CH1 CH2 CH3 CH4 CH5 CH6 CH7 CH8

@@ -88,6 +88,12 @@ namespace WebIOWrap.Tests
             Assert.Equal(0, WebIO.WebIO_MultiWriteDIO(handle, 2, ref ch, ref data, ref mask));
             Assert.Equal(0, WebIO.WebIO_MultiReadDIO(handle, 2, ref ch, ref read));
             Assert.Equal(new byte[] { 0xAA, 0x0F }, read);
+
+            ch = new byte[32]; data = new byte[32]; mask = new byte[32]; read = new byte[32];
+            for (int i = 0; i < 32; i++) (ch[i], data[i], mask[i]) = ((byte)i, (byte)(i + 100), 0xFF);
+            Assert.Equal(0, WebIO.WebIO_MultiWriteDIO(handle, 32, ref ch, ref data, ref mask));
+            Assert.Equal(0, WebIO.WebIO_MultiReadDIO(handle, 32, ref ch, ref read));
+            Assert.Equal(data, read);
         }
 
         [Fact]
@@ -112,6 +118,8 @@ namespace WebIOWrap.Tests
             Assert.Equal(0x08, ReadPort(0));
             Assert.Equal(0, WebIO.WebIO_WriteBitDIOoFF((byte)6, (byte)0, (byte)0, (byte)3));
             Assert.Equal(0, ReadPort(0));
+            Assert.True(WebIO.WebIO_Close(handle));
+            Assert.False(WebIO.WebIO_Close(handle));
         }
 
         [Fact]
