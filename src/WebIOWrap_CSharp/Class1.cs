@@ -258,19 +258,19 @@ namespace WebIOWrap
         // 設定數位某通道寫On, bit= 通道的第幾個bit
         public static Int32 WebIO_WriteBitDIOoN(Int32 hHandle, byte btCH, byte btBit)
         {
-            byte cchh = btCH;
-            cchh += (byte)(btBit / 8);                         //通道的第幾個bit
-            byte bitt = (byte)(btBit % 8);                     //通道控制第bit
-            byte pow = (byte)(1 << bitt);                      //對應第bit通道控制的數值
+            byte ch = btCH;
+            ch += (byte)(btBit / 8);                           //通道的第幾個bit
+            byte bit = (byte)(btBit % 8);                      //通道控制第bit
+            byte mask = (byte)(1 << bit);                      //對應第bit通道控制的數值
 
-            return WebIO_WriteDIO(hHandle, cchh, pow, pow);
+            return WebIO_WriteDIO(hHandle, ch, mask, mask);
         }
 
         public static Int32 WebIO_WriteBitDIOoN(byte btDevNo, byte btUnitID, byte btCH, byte btBit)
         {
-            Int32 hha = WebIO_Open(btDevNo, btUnitID);
-            Int32 rs = WebIO_WriteBitDIOoN(hha, btCH, btBit);
-            WebIO_Close(hha);
+            Int32 handle = WebIO_Open(btDevNo, btUnitID);
+            Int32 rs = WebIO_WriteBitDIOoN(handle, btCH, btBit);
+            WebIO_Close(handle);
 
             return rs;
         }
@@ -278,20 +278,20 @@ namespace WebIOWrap
         // 設定數位某通道寫Off, bit= 通道的第幾個bit
         public static Int32 WebIO_WriteBitDIOoFF(Int32 hHandle, byte btCH, byte btBit)
         {
-            byte cchh = btCH;
-            cchh += (byte)(btBit / 8);                         //通道的第幾個bit
-            byte bitt = (byte)(btBit % 8);                     //通道控制第bit
-            byte pow = (byte)(1 << bitt);                      //對應第bit通道控制的數值
+            byte ch = btCH;
+            ch += (byte)(btBit / 8);                           //通道的第幾個bit
+            byte bit = (byte)(btBit % 8);                      //通道控制第bit
+            byte mask = (byte)(1 << bit);                      //對應第bit通道控制的數值
             byte pow2 = 0;
             
-            return WebIO_WriteDIO(hHandle, cchh, pow2, pow);
+            return WebIO_WriteDIO(hHandle, ch, pow2, mask);
         }
 
         public static Int32 WebIO_WriteBitDIOoFF(byte btDevNo, byte btUnitID, byte btCH, byte btBit)
         {
-            Int32 hha = WebIO_Open(btDevNo, btUnitID);
-            Int32 rs = WebIO_WriteBitDIOoFF(hha, btCH, btBit);
-            WebIO_Close(hha);
+            Int32 handle = WebIO_Open(btDevNo, btUnitID);
+            Int32 rs = WebIO_WriteBitDIOoFF(handle, btCH, btBit);
+            WebIO_Close(handle);
 
             return rs;
         }
