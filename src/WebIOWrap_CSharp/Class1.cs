@@ -214,7 +214,7 @@ namespace WebIOWrap
             rs = WebIONative.WebIO_ReadDIO(hHandle, btCH, p_rdata);
             Marshal.Copy(p_rdata, rdata, 0, 1);
 
-						pbtData = (byte)rdata[0];
+            pbtData = rdata[0];
 					
             return rs;
         }
@@ -282,9 +282,8 @@ namespace WebIOWrap
             ch += (byte)(btBit / 8);                           //通道的第幾個bit
             byte bit = (byte)(btBit % 8);                      //通道控制第bit
             byte mask = (byte)(1 << bit);                      //對應第bit通道控制的數值
-            byte pow2 = 0;
             
-            return WebIO_WriteDIO(hHandle, ch, pow2, mask);
+            return WebIO_WriteDIO(hHandle, ch, 0, mask);
         }
 
         public static Int32 WebIO_WriteBitDIOoFF(byte btDevNo, byte btUnitID, byte btCH, byte btBit)
@@ -346,7 +345,7 @@ namespace WebIOWrap
         //設定ADIO的增益 btCH=ADIO通道0xB1=CH1,CH2..... btGAIN = 1,2,4,8,10,20..250,500,1000
         public static short WebIO_SetGainAIO(Int32 hHandle, byte btCH, byte btGain)
         {
-            return WebIONative.WebIO_SetGainAIO(hHandle, btCH, btGain);;
+            return WebIONative.WebIO_SetGainAIO(hHandle, btCH, btGain);
         }
         #endregion
     }
